@@ -1,0 +1,11 @@
+using System;
+
+namespace MelreLin.Communication.Interfaces {
+    internal interface IImpersonationContext
+    {
+        /// <summary>
+        /// The return is IDisposable, so callers scope it with a using block.
+        /// </summary>
+        IDisposable Impersonate();
+    }
+}
