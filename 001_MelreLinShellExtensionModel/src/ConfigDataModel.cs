@@ -82,7 +82,7 @@ namespace MelreLin.ShellExtension.Model
 			// element yields null rather than the old value.
 			username = null;
 			password = null;
-			var nl = doc.SelectNodes("configuration/MelreLin/SkyDrive/add");
+			var nl = doc.SelectNodes("configuration/Context/SkyDrive/add");
 
 			if (nl.Count > 0)
 			{
@@ -99,7 +99,7 @@ namespace MelreLin.ShellExtension.Model
 
 			}
 
-			var nl2 = doc.SelectNodes("configuration/MelreLin/FileSystem/add");
+			var nl2 = doc.SelectNodes("configuration/Context/FileSystem/add");
 			if (nl2.Count > 0)
 			{
 				var settings = nl2[0];

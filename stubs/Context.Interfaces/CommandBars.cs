@@ -1,0 +1,29 @@
+// Stands in for the host framework's command-bar types (Context.Interfaces.UI.CommandBars).
+using System.Drawing;
+
+namespace Context.Interfaces.UI.CommandBars
+{
+	public enum CommandStatus
+	{
+		NotHandled,
+		Handled
+	}
+
+	public interface ICommand
+	{
+		string Group { get; }
+		string Name { get; }
+	}
+
+	public interface ICommandBarControl
+	{
+		string Caption { set; }
+		Icon Icon { set; }
+	}
+
+	public interface ICommandTarget
+	{
+		CommandStatus InvokeCommand(object sender, ICommand command, ICommandBarControl control);
+		CommandStatus UpdateCommand(object sender, ICommand command);
+	}
+}
