@@ -1,6 +1,6 @@
 using System.Xml;
 
-namespace MelreLin.Communication.UI
+namespace MelreLin
 {
     class XmlDocumentHelper
     {

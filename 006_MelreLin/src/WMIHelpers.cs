@@ -1,0 +1,6 @@
+namespace MelreLin
+{
+    internal class WMIHelpers
+    {
+    }
+}
