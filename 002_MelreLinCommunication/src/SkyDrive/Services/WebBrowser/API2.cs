@@ -113,7 +113,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
                 optDict.Add("AllowAutoRedirect", "false");
 
                 Dictionary<string, string> postDict = GetPostSrfPostDict(loginSrfHtml, username, password, isKeepLogin);
-                httpLib.GetUrlResponse(srfPostUrl, optDict, postDict);
+                httpLib.GetUrlResponse(srfPostUrl, optDict, postDict).Close();
                 httpLib.RemoveCookieVersion();
             }
 
