@@ -9,6 +9,9 @@ using MelreLin.Communication.Net;
 using MelreLin.Communication.SkyDrive.Client;
 using Xunit;
 
+// The stand-in addresses are set for the whole process, so test classes take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MelreLin.Tests
 {
 	/// <summary>
