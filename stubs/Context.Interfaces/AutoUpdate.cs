@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Runtime.InteropServices;
 
 namespace Context.Interfaces.AutoUpdate
 {
@@ -30,6 +31,7 @@ namespace Context.Interfaces.AutoUpdate
 
 	public delegate void DownloadStatusCallback(IDownloadRequestStatus status);
 
+	[Guid("D23F1EAE-174A-40B9-9BEB-0E0A71AAC0AB")]
 	public interface IDownloadService
 	{
 		void Start();

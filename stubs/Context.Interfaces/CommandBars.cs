@@ -1,5 +1,6 @@
 // Stands in for the host framework's command-bar types (Context.Interfaces.UI.CommandBars).
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace Context.Interfaces.UI.CommandBars
 {
@@ -21,6 +22,7 @@ namespace Context.Interfaces.UI.CommandBars
 		Icon Icon { set; }
 	}
 
+	[Guid("53F464FD-B3A7-47C1-8EEA-A97167819E3A")]
 	public interface ICommandTarget
 	{
 		CommandStatus InvokeCommand(object sender, ICommand command, ICommandBarControl control);

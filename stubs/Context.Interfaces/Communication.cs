@@ -1,6 +1,7 @@
 // Stands in for the host framework's communication interfaces (Context.Interfaces.Communication);
 // the message classes are in the Communication folder.
 using System;
+using System.Runtime.InteropServices;
 
 namespace Context.Interfaces.Communication
 {
@@ -24,6 +25,7 @@ namespace Context.Interfaces.Communication
 		void Reset();
 	}
 
+	[Guid("73C4851F-9838-4BE5-A49A-AC30E976B088")]
 	public interface ICommunicationManager
 	{
 		bool Active { get; set; }
@@ -34,6 +36,7 @@ namespace Context.Interfaces.Communication
 		event MessageEventHandler OnMessage;
 	}
 
+	[Guid("E0026412-EF24-4262-9F32-9A1A7DA6DEA2")]
 	public interface ICommunicationHub : IDisposable
 	{
 		void Queue(ICommunicationChannel channel, string address);

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Xml;
 using Context.Host;
 using Context.Interfaces.AutoUpdate;
+using Context.Interfaces.Communication;
 using MelreLin.Communication;
 using MelreLin.Communication.Net;
 using Newtonsoft.Json.Linq;
@@ -185,10 +186,12 @@ namespace MelreLin.Tests
 			var host = new ServiceManager(config);
 			try
 			{
-				host.Attach(new Module());
+				var module = new Module();
+				host.Attach(module);
+				Assert.IsAssignableFrom<ICommunicationHub>(module.GetService(typeof(ICommunicationHub).GUID));
 				var statuses = new List<DownloadStatus>();
 				var target = new FileInfo(Path.Combine(folder, "update.zip"));
-				((IDownloadService) host.GetService(typeof(IDownloadService))).Download(url, target, content.Length,
+				((IDownloadService) module.GetService(typeof(IDownloadService).GUID)).Download(url, target, content.Length,
 					MD5.Create().ComputeHash(content), status => { lock (statuses) statuses.Add(status.Status); });
 				Assert.True(Service.WaitFor(() => { lock (statuses) return statuses.Contains(DownloadStatus.Complete); }));
 

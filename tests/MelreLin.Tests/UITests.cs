@@ -80,6 +80,7 @@ namespace MelreLin.Tests
 		{
 			SetStatus("Connected", "Connected to OneDrive.");
 			Attach();
+			Assert.Null(module.GetService(typeof(ICommand).GUID));
 			Assert.Equal("Connected to OneDrive.", tray.Caption);
 			var connectedIcon = tray.Icon;
 
