@@ -498,7 +498,16 @@ namespace MelreLin.Communication
 				{
 					using (contextService.CreateScope(item))
 					{
-						var channel = new SkyDriveCommunicationChannel(contextService.Current);
+						SkyDriveCommunicationChannel channel;
+						try
+						{
+							channel = new SkyDriveCommunicationChannel(contextService.Current);
+						}
+						catch (ArgumentNullException)
+						{
+							cloudUsers[item] = "";
+							throw;
+						}
 						var clearChannel = false;
 						if (cloudUsers.ContainsKey(item) && cloudUsers[item] != channel.UserName)
 						{

@@ -135,18 +135,25 @@ namespace MelreLin.Tests
 		}
 
 		[Fact]
-		public void AnotherRootFolderInTheConfigRebuildsTheChannels()
+		public void FirstSignInAndAnotherRootFolderInTheConfigRebuildTheChannels()
 		{
 			using (var service = new Service())
 			{
+				// Without an account only the folder's channel runs, and its first scan reaches no hub.
+				service.Configure(service.Root, false, false);
 				service.Write(service.Root, "a.txt", "a");
+				service.Write(service.Root, "sub/in.txt", "i");
+				service.Write(service.Cloud, "r.txt", "r");
 				service.Start();
-				service.WaitForTree(service.Cloud, "a.txt");
+				Assert.True(Service.WaitFor(() => service.Table("FileSystem").Find("sub/in.txt") != null));
+				service.Configure(service.Root, false);
+				service.WaitForTree(service.Cloud, "a.txt", "r.txt", "sub/", "sub/in.txt");
+				service.WaitForTree(service.Root, "a.txt", "r.txt", "sub/", "sub/in.txt");
 
 				var other = Path.Combine(service.Folder, "other");
 				Directory.CreateDirectory(other);
 				service.Configure(other, false);
-				service.WaitForTree(other, "a.txt");
+				service.WaitForTree(other, "a.txt", "r.txt", "sub/", "sub/in.txt");
 			}
 		}
 
@@ -245,8 +252,8 @@ namespace MelreLin.Tests
 				oneDrive.StandardOutput.ReadLine();
 			}
 
-			/// <summary>The default config with the accounts, root folder, pause state and each channel's extra attributes.</summary>
-			public void Configure(string root, bool paused)
+			/// <summary>The default config with the account (none unless signedIn), root folder, pause state and each channel's extra attributes.</summary>
+			public void Configure(string root, bool paused, bool signedIn = true)
 			{
 				var config = new XmlDocument();
 				config.Load(Path.Combine(App, "MelreLin.Service.exe.config"));
@@ -254,8 +261,8 @@ namespace MelreLin.Tests
 				context["HttpServer"].SetAttribute("Port", port.ToString());
 				context["Communication"].SetAttribute("Paused", paused.ToString());
 				var skyDrive = context["SkyDrive"]["add"];
-				skyDrive.SetAttribute("Login", SkyDriveStandIn.Account);
-				skyDrive.SetAttribute("Password", SkyDriveStandIn.Password);
+				skyDrive.SetAttribute("Login", signedIn ? SkyDriveStandIn.Account : "");
+				skyDrive.SetAttribute("Password", signedIn ? SkyDriveStandIn.Password : "");
 				var fileSystem = context["FileSystem"]["add"];
 				fileSystem.SetAttribute("RootFolder", root);
 				// A OneDrive scan waits for its folder listings in rounds of 5 s, within one interval.
@@ -337,7 +344,7 @@ namespace MelreLin.Tests
 				return Table("Index").Select(row => Convert.ToString(row[0])).ToArray();
 			}
 
-			private Context.Interfaces.Data.IDataTable Table(string name)
+			public Context.Interfaces.Data.IDataTable Table(string name)
 			{
 				return new DataService(Path.Combine(App, "Data"), new SchemaService()).GetDataSource(name).GetTable(name);
 			}
