@@ -13,7 +13,7 @@ namespace MelreLin.Communication.UI
     {
         [DllImport("user32.DLL", EntryPoint = "SendMessage")]
         [SuppressUnmanagedCodeSecurity]
-        private static extern IntPtr SendMessage(IntPtr wnd, int item, uint lpar, uint rpar);
+        private static extern IntPtr SendMessage(IntPtr wnd, int item, uint lpar, IntPtr rpar);
         
         private const int TVM_SETIMAGELIST = 0x1109;
         private const int TVM_GETITEM = 0x110C;
@@ -52,7 +52,7 @@ namespace MelreLin.Communication.UI
                 Marshal.StructureToPtr(tvItem, itemPtr, false);
                 try
                 {
-                    SendMessage(treeNode.TreeView.Handle, TVM_SETITEM, (uint)0, (uint)itemPtr.ToInt32());
+                    SendMessage(treeNode.TreeView.Handle, TVM_SETITEM, (uint)0, itemPtr);
                 }
                 finally
                 {
@@ -81,7 +81,7 @@ namespace MelreLin.Communication.UI
             Marshal.StructureToPtr(tvItem, itemPtr, false);
             try
             {
-                SendMessage(node.TreeView.Handle, TVM_SETITEM, (uint)0, (uint)itemPtr.ToInt32());
+                SendMessage(node.TreeView.Handle, TVM_SETITEM, (uint)0, itemPtr);
             }
             finally
             {
@@ -107,7 +107,7 @@ namespace MelreLin.Communication.UI
             NodeState state;
             try
             {
-                SendMessage(node.TreeView.Handle, TVM_GETITEM, (uint)0, (uint)itemPtr.ToInt32());
+                SendMessage(node.TreeView.Handle, TVM_GETITEM, (uint)0, itemPtr);
                 tvItem = (tagTVITEMA)Marshal.PtrToStructure(itemPtr, typeof(tagTVITEMA));
                 // The control writes into the same block, so it is read back; an index of 0 (no
                 // state image) is not a NodeState member.
@@ -123,7 +123,7 @@ namespace MelreLin.Communication.UI
         public static void SetStateImageList(TreeView treeView, ImageList imageList)
         {
             // NodeState values 1 to 3 index this state list; 0 means no state image.
-            SendMessage(treeView.Handle, TVM_SETIMAGELIST, TVSIL_STATE, (uint)(int)imageList.Handle);
+            SendMessage(treeView.Handle, TVM_SETIMAGELIST, TVSIL_STATE, imageList.Handle);
         }
 
         /// <summary>
