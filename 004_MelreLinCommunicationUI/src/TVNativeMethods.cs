@@ -7,7 +7,7 @@ namespace MelreLin.Communication.UI
 {
     /// <summary>
     /// Each call builds an ANSI TVITEM in unmanaged memory, sends it to the tree view window and
-    /// frees the block in a finally.
+    /// frees the block, with the text copy it points to, in a finally.
     /// </summary>
     internal static class TVNativeMethods
     {
@@ -56,6 +56,7 @@ namespace MelreLin.Communication.UI
                 }
                 finally
                 {
+                    Marshal.DestroyStructure(itemPtr, typeof(tagTVITEMA));
                     Marshal.FreeHGlobal(itemPtr);
                 }
             }
@@ -85,6 +86,7 @@ namespace MelreLin.Communication.UI
             }
             finally
             {
+                Marshal.DestroyStructure(itemPtr, typeof(tagTVITEMA));
                 Marshal.FreeHGlobal(itemPtr);
             }
         }
@@ -115,6 +117,7 @@ namespace MelreLin.Communication.UI
             }
             finally
             {
+                Marshal.DestroyStructure(itemPtr, typeof(tagTVITEMA));
                 Marshal.FreeHGlobal(itemPtr);
             }
             return state;
