@@ -131,8 +131,18 @@ namespace MelreLin.Communication.UI.Forms
             {
                 // Off the UI thread, a thread-pool item makes the Invoke call, so this caller
                 // returns at once and only the pool thread waits for the UI thread to apply the
-                // update.
-                WaitCallback callback = state => this.Invoke(new Action<Dictionary<string, string>>(this.UpdateFoldersControl), new object[] { folders });
+                // update. A form disposed by then (ObjectDisposedException is an
+                // InvalidOperationException) has nothing left to update.
+                WaitCallback callback = state =>
+                {
+                    try
+                    {
+                        this.Invoke(new Action<Dictionary<string, string>>(this.UpdateFoldersControl), new object[] { folders });
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+                };
 
                 ThreadPool.QueueUserWorkItem(callback);
             }
