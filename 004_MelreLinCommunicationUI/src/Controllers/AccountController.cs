@@ -30,8 +30,11 @@ namespace MelreLin.Communication.UI.Controllers
         /// <summary>FileSystemWatcher.</summary>
         private FileSystemWatcher watcher;
 
-        /// <summary>Watched folders</summary>
-        private Dictionary<string, string> folders;
+        /// <summary>
+        /// Watched folders. Watcher events change them on pool threads, so every use locks the
+        /// dictionary itself, as the view does when it reads it.
+        /// </summary>
+        private readonly Dictionary<string, string> folders = new Dictionary<string, string>();
 
         /// <summary>
         /// Initializes a new instance of the AccountController class.
@@ -57,21 +60,24 @@ namespace MelreLin.Communication.UI.Controllers
                 // Only the last path segment of the configured name is shown as the caption.
                 var rootFolder = System.IO.Path.GetFileName(this.configData.RootFolderName);
 
-                // A fresh dictionary replaces the old one, so entries from a previous root never
-                // carry over.
-                this.folders = new Dictionary<string, string>();
-                try
+                lock (this.folders)
                 {
-                    // A failed crawl is only logged; the view and watcher still update with
-                    // whatever entries were collected before the failure.
-                    JunctionPoint.CrawlReparsePoints(new DirectoryInfo(this.configData.RootFolderPath), this.folders, MaxCrawlDepth);
+                    // The dictionary is emptied, so entries from a previous root never carry
+                    // over.
+                    this.folders.Clear();
+                    try
+                    {
+                        // A failed crawl is only logged; the view and watcher still update with
+                        // whatever entries were collected before the failure.
+                        JunctionPoint.CrawlReparsePoints(new DirectoryInfo(this.configData.RootFolderPath), this.folders, MaxCrawlDepth);
+                    }
+                    catch (Exception e)
+                    {
+                        this.module.LogError(e);
+                    }
+                    this.view.RootFolderCaption = rootFolder;
+                    this.view.UpdateFoldersControl(this.folders);
                 }
-                catch (Exception e)
-                {
-                    this.module.LogError(e);
-                }
-                this.view.RootFolderCaption = rootFolder;
-                this.view.UpdateFoldersControl(this.folders);
                 this.StartWatcher();
             }
         }
@@ -124,14 +130,17 @@ namespace MelreLin.Communication.UI.Controllers
         {
             // Only renames of tracked paths matter; the entry keeps its value and moves to the new
             // full path as key.
-            if (this.folders.ContainsKey(e.OldFullPath))
+            lock (this.folders)
             {
-                var val = this.folders[e.OldFullPath];
-                this.folders.Remove(e.OldFullPath);
-                this.folders[e.FullPath] = val;
-                // Watcher events arrive on a worker thread, so the view is refreshed through the
-                // async update rather than the direct one.
-                this.view.UpdateFoldersControlAsync(this.folders);
+                if (this.folders.ContainsKey(e.OldFullPath))
+                {
+                    var val = this.folders[e.OldFullPath];
+                    this.folders.Remove(e.OldFullPath);
+                    this.folders[e.FullPath] = val;
+                    // Watcher events arrive on a worker thread, so the view is refreshed through
+                    // the async update rather than the direct one.
+                    this.view.UpdateFoldersControlAsync(this.folders);
+                }
             }
         }
 
@@ -166,9 +175,12 @@ namespace MelreLin.Communication.UI.Controllers
                 // A one-level crawl of the changed path adds its entries to the dictionary, and
                 // the view refreshes only when the crawl returns true; errors such as a path that
                 // no longer exists are ignored.
-                if (JunctionPoint.CrawlReparsePoints(dir, this.folders, 1))
+                lock (this.folders)
                 {
-                    this.view.UpdateFoldersControlAsync(this.folders);
+                    if (JunctionPoint.CrawlReparsePoints(dir, this.folders, 1))
+                    {
+                        this.view.UpdateFoldersControlAsync(this.folders);
+                    }
                 }
             }
             catch
@@ -183,10 +195,13 @@ namespace MelreLin.Communication.UI.Controllers
         {
             // Deletions of untracked paths are ignored, so ordinary file removals do not refresh
             // the view.
-            if (this.folders.ContainsKey(e.FullPath))
+            lock (this.folders)
             {
-                this.folders.Remove(e.FullPath);
-                this.view.UpdateFoldersControlAsync(this.folders);
+                if (this.folders.ContainsKey(e.FullPath))
+                {
+                    this.folders.Remove(e.FullPath);
+                    this.view.UpdateFoldersControlAsync(this.folders);
+                }
             }
         }
 
@@ -211,8 +226,11 @@ namespace MelreLin.Communication.UI.Controllers
             try
             {
                 JunctionPoint.Delete(folder);
-                this.folders.Remove(folder);
-                this.view.UpdateFoldersControl(this.folders);
+                lock (this.folders)
+                {
+                    this.folders.Remove(folder);
+                    this.view.UpdateFoldersControl(this.folders);
+                }
             }
             catch
             {

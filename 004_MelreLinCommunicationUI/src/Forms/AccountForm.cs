@@ -156,6 +156,13 @@ namespace MelreLin.Communication.UI.Forms
         {
             try
             {
+                // Watcher threads change the dictionary under a lock on it, so the rows are
+                // filled from a copy taken under the same lock.
+                lock (folders)
+                {
+                    folders = new Dictionary<string, string>(folders);
+                }
+
                 // Adding folder links is possible only once a root folder is configured.
                 this.lnkAddFolderLink.Enabled = !string.IsNullOrEmpty(this.module.Config.RootFolder);
                 this.btnAddLink.Enabled = lnkAddFolderLink.Enabled;
