@@ -218,8 +218,8 @@ namespace MelreLin.Communication.UI.Controllers
         }
 
         /// <summary>
-        /// The junction is deleted first; if that throws, the entry stays in the dictionary and the
-        /// view is left unchanged.
+        /// The junction is deleted first; if that throws, the error is logged, the entry stays in
+        /// the dictionary and the view is left unchanged.
         /// </summary>
         internal void RemoveFolder(string folder)
         {
@@ -232,8 +232,9 @@ namespace MelreLin.Communication.UI.Controllers
                     this.view.UpdateFoldersControl(this.folders);
                 }
             }
-            catch
+            catch (Exception e)
             {
+                this.module.LogError(e);
             }
         }
     }
