@@ -49,9 +49,13 @@ namespace MelreLin.Communication.UI
                 return icons[id];
             }
 
-            // An ID outside 0 to Count - 1 throws here, before anything is cached.
-            Bitmap bitmap = (Bitmap)list.Images[id];
-            Icon icon = Icon.FromHandle(bitmap.GetHicon());
+            // An ID outside 0 to Count - 1 throws here, before anything is cached. The image
+            // list hands out a copy of the bitmap, which the icon handle does not need.
+            Icon icon;
+            using (Bitmap bitmap = (Bitmap)list.Images[id])
+            {
+                icon = Icon.FromHandle(bitmap.GetHicon());
+            }
             icons[id] = icon;
 
             return icon;
