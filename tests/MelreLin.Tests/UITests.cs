@@ -154,6 +154,22 @@ namespace MelreLin.Tests
 			Assert.False(form.Visible);
 		}
 
+		[Fact]
+		public void AFolderUpdateFromAWatcherThreadAfterTheWindowIsDisposedIsDropped()
+		{
+			Attach();
+			Invoke("Open");
+			var form = Application.OpenForms.OfType<AccountForm>().Single();
+			form.Dispose();
+
+			// The update's pool item invokes on the disposed window; an exception it lets out
+			// ends the process.
+			var watcher = new Thread(() => form.UpdateFoldersControlAsync(new Dictionary<string, string>()));
+			watcher.Start();
+			watcher.Join();
+			Thread.Sleep(500);
+		}
+
 		[Theory]
 		[InlineData("Complete", true)]
 		[InlineData("Progress", false)]
