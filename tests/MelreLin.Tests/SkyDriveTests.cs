@@ -5,6 +5,13 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Context.Host;
+using Context.Interfaces.Communication;
+using Context.Interfaces.Configuration;
+using Context.Interfaces.Data;
+using Context.Interfaces.Services;
+using MelreLin.Communication.Channels;
+using MelreLin.Communication.Configuration;
 using MelreLin.Communication.Net;
 using MelreLin.Communication.SkyDrive.Client;
 using Xunit;
@@ -202,6 +209,48 @@ namespace MelreLin.Tests
 				Assert.NotNull(e);
 				Assert.Contains(text, e.Message);
 			}
+		}
+
+		[Fact]
+		public void ChannelRenameMovesTheRowsOfTheRenamedItemOnly()
+		{
+			string name = Guid.NewGuid().ToString("N");
+			string folder = Path.Combine(Path.GetTempPath(), "melrelin-channel-" + name);
+			Directory.CreateDirectory(folder);
+			using (SkyDriveClient client = Connected())
+			{
+				WebFolderInfo root = client.CreateRootWebFolder(name, WebFolderCategoryType.Documents, WebFolderItemShareType.Private);
+				foreach (string file in new[] { "a.txt", "a.txt.bak" })
+					client.UploadWebFileBits(file, null, root, new MemoryStream(new byte[] { 1 }), DateTime.UtcNow);
+			}
+			string config = Path.Combine(folder, "MelreLin.Service.exe.config");
+			File.WriteAllText(config, "<configuration><Context><DataSources DataFolder='" + Path.Combine(folder, "Data") + "' />" +
+				"<SkyDrive DataSource='SkyDrive'><add Name='SkyDrive' Login='" + SkyDriveStandIn.Account + "' Password='" + SkyDriveStandIn.Password + "' CheckInterval='0.02' /></SkyDrive>" +
+				"</Context></configuration>");
+			var host = new ServiceManager(config);
+			((ConfigurationManager) host.GetService(typeof(IConfigurationManager))).AddSections(new IConfigurationSection[] { new SkyDriveSection() });
+			var contexts = (IContextService) host.GetService(typeof(IContextService));
+			using (contexts.CreateScope("Communication"))
+			using (contexts.CreateScope("SkyDrive"))
+			using (contexts.CreateScope("SkyDrive"))
+			using (var channel = new SkyDriveCommunicationChannel(contexts.Current))
+			{
+				// The first scan, which fills the table.
+				var scan = System.Threading.Tasks.Task.Run(() =>
+				{
+					var seen = new System.Collections.Generic.List<string>();
+					string[] batch;
+					while (!seen.Contains(name + "/a.txt.bak") && (batch = channel.Listen()) != null)
+						seen.AddRange(batch);
+				});
+				Assert.True(scan.Wait(60000));
+				Assert.True(channel.Send(new SimpleMessage { Command = "Rename" }, channel.Prefix + name + "/a.txt|Rename|" + name + "/b.txt"));
+				var table = ((IDataService) host.GetService(typeof(IDataService))).GetDataSource("SkyDrive").GetTable("SkyDrive");
+				Assert.Equal(new[] { name + "/", name + "/a.txt.bak", name + "/b.txt" }, table.Select(row => Convert.ToString(row[0])).Where(p => p.StartsWith(name)).OrderBy(p => p));
+				channel.StopListen();
+			}
+			host.Dispose();
+			Directory.Delete(folder, true);
 		}
 
 		// Names may hold ';' and '=', and the table keeps items in this text form.

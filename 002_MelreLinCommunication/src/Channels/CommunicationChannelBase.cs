@@ -1055,14 +1055,16 @@ namespace MelreLin.Communication.Channels
         {
             this.log.LogInfo("Clear drive table for {0} channel for: {1}.", this.ID, this.Account);
 
-            // The table is cleared without taking the table lock.
-            this.driveTable.Clear();
+            lock (this.lockDriveTable)
+            {
+                this.driveTable.Clear();
 
-            this.tableVersion = 0;
-            this.hasData = false;
-            this.started = false;
-            // After clearing, the channel is marked as waiting for a fresh first scan.
-            this.hasWait = true;
+                this.tableVersion = 0;
+                this.hasData = false;
+                this.started = false;
+                // After clearing, the channel is marked as waiting for a fresh first scan.
+                this.hasWait = true;
+            }
         }
 
         public void Reset()

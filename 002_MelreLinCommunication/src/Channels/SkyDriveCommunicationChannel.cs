@@ -413,8 +413,9 @@ namespace MelreLin.Communication.Channels
                     {
                         if (!item.Complete && item.Path != null)
                         {
-                            nonCompletedItems.RemoveAll(x => x.Path.StartsWith(item.Path));
-                            if (nonCompletedItems.Find(x => item.Path.StartsWith(x.Path)) == null)
+                            string folder = item.Path.TrimEnd(MessageAddress.PathSeparator) + MessageAddress.PathSeparator;
+                            nonCompletedItems.RemoveAll(x => (x.Path + MessageAddress.PathSeparator).StartsWith(folder));
+                            if (nonCompletedItems.Find(x => (item.Path + MessageAddress.PathSeparator).StartsWith(x.Path.TrimEnd(MessageAddress.PathSeparator) + MessageAddress.PathSeparator)) == null)
                                 nonCompletedItems.Add(item);
                         }
                     }
@@ -794,13 +795,13 @@ namespace MelreLin.Communication.Channels
                             bool media = contentType.StartsWith("audio", StringComparison.InvariantCultureIgnoreCase) ||
                                          contentType.StartsWith("video", StringComparison.InvariantCultureIgnoreCase);
                             // Media with a null stored date whose listed added and modified dates
-                            // match keeps null while the listed modified date is before now plus
+                            // match keeps null while the listed modified date is within the last
                             // MediaScanTimeInMunutes. The server may still change such files, so
                             // they are not reported as modified.
                             if(media && !itemOld.DateModified.HasValue && CompareDates(item.DateAdded, item.DateModified, true)
                                 && item.DateModified.HasValue)
                             {
-                                if (item.DateModified.Value < DateTime.UtcNow.AddMinutes(MediaScanTimeInMunutes))
+                                if (item.DateModified.Value > DateTime.UtcNow.AddMinutes(-MediaScanTimeInMunutes))
                                     item.DateModified = null;
                             }
                         }
@@ -1130,11 +1131,11 @@ namespace MelreLin.Communication.Channels
 
         /// <summary>
         /// On 403 or code 1000, a name clash is assumed: when the source still exists and the
-        /// target exists, the target is deleted and the rename tried again. On 404 or code 3000 the
+        /// target exists, the target is deleted and the rename tried again; else the error stands. On 404 or code 3000 the
         /// error is ignored only if the source is confirmed gone. The renamed item from the client
-        /// replaces only the local parameter, so callers keep their own item.
+        /// replaces the caller's item.
         /// </summary>
-        private void RenameWebFolderItem(WebFolderItemInfo item, string newName, string oldPath, string newPath)
+        private void RenameWebFolderItem(ref WebFolderItemInfo item, string newName, string oldPath, string newPath)
         {
             try
             {
@@ -1147,11 +1148,10 @@ namespace MelreLin.Communication.Channels
                 {
                     if (!ItemExists(oldPath, false))
                         throw;
-                    if (ItemExists(newPath, false))
-                    {
-                        RemoveFromSkyDrive(newPath);
-                        item = skyDriveClient.RenameWebFolderItem(item, newName);
-                    }
+                    if (!ItemExists(newPath, false))
+                        throw;
+                    RemoveFromSkyDrive(newPath);
+                    item = skyDriveClient.RenameWebFolderItem(item, newName);
                 }
                 else
                     if (e.Message.Contains("404") || e.Message.Contains("\"code\":3000"))
@@ -1176,7 +1176,7 @@ namespace MelreLin.Communication.Channels
                 if (item == null)
                     return;
 
-                RenameWebFolderItem(item, newName, path, newPath);
+                RenameWebFolderItem(ref item, newName, path, newPath);
 
                 // Rows are moved to the new prefix before CreateWebFolderItemInfo writes the item
                 // at newPath.
@@ -1214,11 +1214,10 @@ namespace MelreLin.Communication.Channels
                     {
                         if (!ItemExists(path, false))
                             throw;
-                        if (ItemExists(newPath, false))
-                        {
-                            RemoveFromSkyDrive(newPath);
-                            skyDriveClient.MoveWebFolderItem(item, destFolderInfo);
-                        }
+                        if (!ItemExists(newPath, false))
+                            throw;
+                        RemoveFromSkyDrive(newPath);
+                        skyDriveClient.MoveWebFolderItem(item, destFolderInfo);
                     }
                     else
                         if (e.Message.Contains("\"code\":3000"))
@@ -1264,7 +1263,7 @@ namespace MelreLin.Communication.Channels
                 foreach (IDataRow r in driveTable)
                 {
                     string path0 = Convert.ToString(r[0]);
-                    if (path0.StartsWith(oldPath))
+                    if (path0 == oldPath || (oldPath.EndsWith(MessageAddress.PathSeparator.ToString()) && path0.StartsWith(oldPath)))
                     {
                         string newPath = path + path0.Substring(oldPath.Length);
                         WebFolderItemInfo item = DeserializeItem(r[ItemFieldIndex]);
@@ -1531,6 +1530,7 @@ namespace MelreLin.Communication.Channels
                         {
                             log.LogError("LockMismatch for file: {0}", fileName);
                             fileName = GetAlternateFileName(folderPath, fileName);
+                            source.Position = 0;
                             skyDriveClient.UploadWebFileBits(fileName, address, folderInfo, source, attach.Modified);
                             return;
                         }
