@@ -10,6 +10,7 @@ using Context.Interfaces.Communication;
 using Context.Interfaces.Configuration;
 using Context.Interfaces.Services;
 using MelreLin.Communication.Channels;
+using MelreLin.Communication.Channels.FileSystem;
 using MelreLin.Communication.Configuration;
 using Xunit;
 
@@ -95,6 +96,14 @@ namespace MelreLin.Tests
 			Assert.Equal("hello", File.ReadAllText(Full("b/new/n.txt")));
 			Assert.Equal(modified, File.GetLastWriteTime(Full("b/new/n.txt")));
 			Assert.Null(Next(channel, 1500));
+		}
+
+		[Fact]
+		public void AFileThatCannotBeWrittenIsRemovedAndItsErrorReachesTheCaller()
+		{
+			using (var unreadable = new FileStream(Path.Combine(folder, "source"), FileMode.Create, FileAccess.Write))
+				Assert.Throws<NotSupportedException>(() => new StandardFileSystem().WriteFile(Full("b/w.txt"), unreadable, null));
+			Assert.False(File.Exists(Full("b/w.txt")));
 		}
 
 		[Theory]

@@ -650,7 +650,7 @@ namespace MelreLin.Communication.Channels
                     fileSystem.WriteFile(fullPath, content, Cancel);
                 }
 
-                // WriteFile removes a file it could not finish without saying so.
+                // A file that is gone after the write was not written.
                 if (!fileSystem.FileExists(fullPath))
                     throw new IOException(string.Format("Can't write file: {0}", fullPath));
 

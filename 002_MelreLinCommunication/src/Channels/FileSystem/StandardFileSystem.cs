@@ -95,7 +95,7 @@ namespace MelreLin.Communication.Channels.FileSystem
 
         /// <summary>
         /// FileMode.Create truncates any existing file. If the copy fails, the partial file is
-        /// closed and removed, and the exception is not rethrown, so the caller sees no error.
+        /// closed and removed, and the exception is rethrown.
         /// </summary>
         public void WriteFile(string path, Stream stream, Action<long> progress)
         {
@@ -108,6 +108,7 @@ namespace MelreLin.Communication.Channels.FileSystem
                 {
                     file.Close();
                     DeleteOrMoveToTemp(path, false);
+                    throw;
                 }
         }
 

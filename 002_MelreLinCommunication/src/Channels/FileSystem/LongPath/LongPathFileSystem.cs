@@ -45,12 +45,15 @@ namespace MelreLin.Communication.Channels.FileSystem.LongPath
 					sharedModeAndAccess = LongPathHelper.FileAccessFlags.GenericRead | LongPathHelper.FileAccessFlags.GenericWrite;
 					break;
 			}
-			// Every mode other than Create opens or creates the file; Open does not fail on a
-			// missing file.
-			var creationDisposition = mode == FileMode.Create ? LongPathHelper.CreationDisposition.CreateAlways : LongPathHelper.CreationDisposition.OpenAlways;
+			// FileMode has the values of the creation dispositions; Append opens or creates the file
+			// and writes at its end.
+			var creationDisposition = (LongPathHelper.CreationDisposition)(mode == FileMode.Append ? FileMode.OpenOrCreate : mode);
 			// Cast assumes FileShareFlags uses the same bit values as FileShare.
 			SafeFileHandle handle = LongPathHelper.CreateFileHandle(path, creationDisposition, sharedModeAndAccess, (LongPathHelper.FileShareFlags)share);
-			return new FileStream(handle, access);
+			var stream = new FileStream(handle, access);
+			if (mode == FileMode.Append)
+				stream.Seek(0, SeekOrigin.End);
+			return stream;
 		}
 
 		public Stream OpenFile(IFileSystemInfo file, FileMode mode, FileAccess access, FileShare share)
@@ -195,7 +198,7 @@ namespace MelreLin.Communication.Channels.FileSystem.LongPath
 		public void WriteFile(string path, Stream stream, Action<long> progress)
 		{
 			// Create truncates any existing file; a failed copy removes the partial file instead
-			// of leaving it.
+			// of leaving it, and its error reaches the caller.
 			using (Stream fileStream = OpenFile(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
 			{
 				try
@@ -206,9 +209,8 @@ namespace MelreLin.Communication.Channels.FileSystem.LongPath
 				{
 					// The handle is closed first so the file can be deleted or moved.
 					fileStream.Close();
-					// The copy error is not rethrown; callers see success even when the write
-					// failed.
 					DeleteOrMoveToTemp(path, false);
+					throw;
 				}
 			}
 		}

@@ -24,8 +24,11 @@ namespace MelreLin.Communication.Channels.FileSystem.LongPath
 
 		internal enum CreationDisposition : uint
 		{
+			CreateNew = 1,
 			CreateAlways = 2,
-			OpenAlways = 4
+			OpenExisting = 3,
+			OpenAlways = 4,
+			TruncateExisting = 5
 		}
 
 		/// <summary>
