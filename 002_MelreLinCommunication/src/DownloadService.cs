@@ -80,7 +80,7 @@ namespace MelreLin.Communication
                 {
                     if (remaining <= 0) break;
                     remaining--;
-                    if (AttemptDownload(info, firstAttempt)) break;
+                    if (AttemptDownload(info, firstAttempt) || remaining <= 0) break;
                     firstAttempt = false;
                     Thread.Sleep(sleepTime);
                     sleepTime *= 4;
@@ -95,7 +95,8 @@ namespace MelreLin.Communication
                 finished.Set();
                 lock (lockSources)
                 {
-                    if (sources.ContainsKey(info.SourcePath))
+                    ManualResetEvent current;
+                    if (sources.TryGetValue(info.SourcePath, out current) && current == finished)
                         sources.Remove(info.SourcePath);
                 }
             }
@@ -172,7 +173,7 @@ namespace MelreLin.Communication
 
         private bool VerifyMd5Hash(FileInfo fi, byte[] md5hash)
         {
-            var hash = MD5.Create();
+            using (var hash = MD5.Create())
             using (var stream = fi.OpenRead())
             {
                 var bytes = hash.ComputeHash(stream);

@@ -205,6 +205,17 @@ namespace MelreLin.Tests
 				Assert.Equal(content, File.ReadAllBytes(target.FullName));
 				Assert.Equal(new[] { DownloadStatus.Begin, DownloadStatus.VerifyFailed, DownloadStatus.Retry, DownloadStatus.Complete },
 					statuses.Where(s => s != DownloadStatus.Progress && s != DownloadStatus.Next).ToArray());
+
+				// Once the last attempt has failed, the same path can be asked for again.
+				var gone = "http://127.0.0.1:" + SkyDriveStandIn.FreePort() + "/gone.zip";
+				lock (statuses) statuses.Clear();
+				DownloadStatusCallback record = status => { lock (statuses) statuses.Add(status.Status); };
+				var downloads = (IDownloadService) module.GetService(typeof(IDownloadService).GUID);
+				downloads.Download(gone, target, content.Length, null, record);
+				Assert.True(Service.WaitFor(() => { lock (statuses) return statuses.Count(s => s == DownloadStatus.Fail) == 2; }));
+				Thread.Sleep(1000);
+				downloads.Download(gone, target, content.Length, null, record);
+				Assert.True(Service.WaitFor(() => { lock (statuses) return statuses.Count(s => s == DownloadStatus.Begin) == 2; }));
 			}
 			finally
 			{
