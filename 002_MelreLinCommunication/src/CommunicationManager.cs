@@ -60,8 +60,9 @@ namespace MelreLin.Communication
                 else if (!stopped)
                 {
                     started = false;
-                    Stop();
+                    // Set before Stop so the queued listeners that have not yet run exit at once.
                     stopped = true;
+                    Stop();
                 }
             }
         }

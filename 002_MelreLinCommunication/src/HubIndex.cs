@@ -184,9 +184,8 @@ namespace MelreLin.Communication
       var utcNow = DateTime.UtcNow.Ticks;
       if (lastUpdated + FileProgressIntervalTicks < utcNow)
       {
-        // Integer percentage, e.g. 512 of 2048 bytes gives 25; a zero TotalBytesToSend makes the
-        // long division throw.
-        var percent = (int)(e.BytesSent * 100 / e.TotalBytesToSend);
+        // Integer percentage, e.g. 512 of 2048 bytes gives 25; an empty file counts as done.
+        var percent = e.TotalBytesToSend == 0 ? 100 : (int)(e.BytesSent * 100 / e.TotalBytesToSend);
         var progressMessage = String.Format(OperationProgressMessage, e.Operation, e.Name, percent);
         // With at most two queued changes the count line is left out and only the transfer line is
         // shown.

@@ -427,8 +427,9 @@ namespace MelreLin.Communication
 					{
 						CreateFileSystemChannel(channelSettings);
 					}
-					catch
+					catch (Exception ex)
 					{
+						logger.Log(LogLevel.Error, "Error in CreateFileSystemChannel: {0}:{1}", ex.GetType().Name, ex.Message);
 						res = false;
 					}
 
@@ -436,8 +437,9 @@ namespace MelreLin.Communication
 					{
 						CreateCloudDrives(channelSettings);
 					}
-					catch
+					catch (Exception ex)
 					{
+						logger.Log(LogLevel.Error, "Error in CreateCloudDrives: {0}:{1}", ex.GetType().Name, ex.Message);
 						res = false;
 					}
 
@@ -592,6 +594,8 @@ namespace MelreLin.Communication
 
 		public void Detach()
 		{
+			if (config != null)
+				config.ConfigurationChanged -= ConfigurationChanged;
 			DestroyCommunication();
 
 			if (httpServer != null)
@@ -614,7 +618,9 @@ namespace MelreLin.Communication
 
 				lock (syncLock)
 				{
-					return new CommunicationManager();
+					if (communication == null)
+						communication = new CommunicationManager();
+					return communication;
 				}
 			}
 			if (serviceId == DownloadServiceGuid)
@@ -624,7 +630,9 @@ namespace MelreLin.Communication
 
 				lock (syncLock)
 				{
-					return CreateDownloadService();
+					if (downloadService == null)
+						downloadService = CreateDownloadService();
+					return downloadService;
 				}
 			}
 			if (serviceId == CommunicationHubGuid)
@@ -642,7 +650,9 @@ namespace MelreLin.Communication
 
 				lock (syncLock)
 				{
-					return new CommunicationManager();
+					if (communication == null)
+						communication = new CommunicationManager();
+					return communication;
 				}
 			}
 			if (serviceType == typeof(IDownloadService))
@@ -652,7 +662,9 @@ namespace MelreLin.Communication
 
 				lock (syncLock)
 				{
-					return CreateDownloadService();
+					if (downloadService == null)
+						downloadService = CreateDownloadService();
+					return downloadService;
 				}
 			}
 			if (serviceType == typeof(ICommunicationHub))

@@ -56,13 +56,7 @@ namespace MelreLin.Communication.Channels
         {
             lock (this)
             {
-                // Stop and start take the lock separately, so another thread may get in between
-                // them.
                 this.OnStop();
-            }
-
-            lock (this)
-            {
                 this.OnStart();
             }
         }

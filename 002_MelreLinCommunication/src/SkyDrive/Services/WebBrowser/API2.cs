@@ -233,6 +233,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
             }
             catch (WebException ex)
             {
+                if (ex.Response != null)
                 using (Stream stream = ex.Response.GetResponseStream())
                 {
                     StreamReader reader = new StreamReader(stream);
@@ -265,6 +266,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
 
             if (resp.StatusCode != HttpStatusCode.OK)
             {
+                resp.Close();
                 throw new Exception(String.Format("DownloadItemByUrl: '{0}', status code: {1}", url, (int)resp.StatusCode));
             }
             return resp.GetResponseStream();
@@ -387,6 +389,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
             }
             catch (WebException ex)
             {
+                if (ex.Response != null)
                 using (Stream stream = ex.Response.GetResponseStream())
                 {
                     StreamReader reader = new StreamReader(stream);
@@ -442,6 +445,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
             }
             catch (WebException ex)
             {
+                if (ex.Response != null)
                 using (Stream stream = ex.Response.GetResponseStream())
                 {
                     StreamReader reader = new StreamReader(stream);
@@ -610,14 +614,14 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
             return (("{\"parentId\":\"" + parentId + "\",\"cid\":\"" + cid + "\",\"group\":0,\"name\":\"" + folderName + "\",\"permissionsInfo\":null}"));
         }
 
-        private string GetGetItemsUrl(string folderId, int from)
+        private string GetGetItemsUrl(string folderId, string folderCid, int from)
         {
             string getItemsUrl = "";
             getItemsUrl = "https://skyapi.onedrive.live.com/API/2/GetItems?";
             // The folder id has '!' encoded and is then lower-cased, while lid below uses the
             // upper-cased id. The root folder sends an empty lid.
             getItemsUrl += "id=" + httpLib.EncodeExclamationSign(folderId).ToLower();
-            getItemsUrl += "&cid=" + cid.ToLower();
+            getItemsUrl += "&cid=" + folderCid.ToLower();
             getItemsUrl += "&group=0";
             getItemsUrl += "&qt=";
             getItemsUrl += "&ft=";
@@ -787,7 +791,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
                 // appId taken from the signed-in page.
                 if (hasLogin)
                 {
-                    string url = GetGetItemsUrl(folderId, from);
+                    string url = GetGetItemsUrl(folderId, cid, from);
 
                     Dictionary<string, string> optDict = new Dictionary<string, string>();
                     // Redirects are not followed, so an expired session comes back as the redirect
@@ -803,13 +807,13 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
                 }
                 else
                 {
-                    LogError("Get items: Not logged in.");
+                    OnLogError("Get items: Not logged in.");
                     return false;
                 }
             }
             catch (Exception ex)
             {
-                LogError(string.Format("Can't get items: {0}", ex.Message));
+                OnLogError(string.Format("Can't get items: {0}", ex.Message));
                 return false;
             }
 
@@ -868,7 +872,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
             catch (Exception ex)
             {
                 // The whole response text goes into the log, which helps when the format changes.
-                LogError(string.Format("Can't parse get items json: {0}, Exception: {1}", jsonStr, ex.Message));
+                OnLogError(string.Format("Can't parse get items json: {0}, Exception: {1}", jsonStr, ex.Message));
                 parsedItems = new Items();
                 return false;
             }
