@@ -886,8 +886,8 @@ namespace MelreLin.Communication.Channels
         }
 
         /// <summary>
-        /// Rewrites path in place with the first oldNames prefix it starts with, so "old/x" becomes
-        /// "new/x". Hashtable order is not defined, so overlapping prefixes may map either way.
+        /// Rewrites path in place with the first oldNames path it is or, for a folder, lies under, so
+        /// "old/x" becomes "new/x". Hashtable order is not defined, so overlapping prefixes may map either way.
         /// </summary>
         private bool IsOldName(ref string path)
         {
@@ -895,7 +895,7 @@ namespace MelreLin.Communication.Channels
             {
                 string oldPath = Convert.ToString(pair.Key);
                 string newPath = Convert.ToString(pair.Value);
-                if (path.StartsWith(oldPath))
+                if (path == oldPath || (oldPath.EndsWith(MessageAddress.PathSeparator.ToString()) && path.StartsWith(oldPath)))
                 {
                     path = newPath + path.Substring(oldPath.Length);
                     return true;
