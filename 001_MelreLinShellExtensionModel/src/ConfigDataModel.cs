@@ -82,12 +82,12 @@ namespace MelreLin.ShellExtension.Model
 			// element yields null rather than the old value.
 			username = null;
 			password = null;
-			var nl = doc.SelectNodes("configuration/Context/SkyDrive/add");
+			var skyDriveNodes = doc.SelectNodes("configuration/Context/SkyDrive/add");
 
-			if (nl.Count > 0)
+			if (skyDriveNodes.Count > 0)
 			{
 				// Only the first matching element is used.
-				var settings = nl[0];
+				var settings = skyDriveNodes[0];
 
 				var login = settings.Attributes["Login"];
 				if (login != null)
@@ -99,10 +99,10 @@ namespace MelreLin.ShellExtension.Model
 
 			}
 
-			var nl2 = doc.SelectNodes("configuration/Context/FileSystem/add");
-			if (nl2.Count > 0)
+			var fileSystemNodes = doc.SelectNodes("configuration/Context/FileSystem/add");
+			if (fileSystemNodes.Count > 0)
 			{
-				var settings = nl2[0];
+				var settings = fileSystemNodes[0];
 				var root = settings.Attributes["RootFolder"];
 				if (root != null)
 				{
