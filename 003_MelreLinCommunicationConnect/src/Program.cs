@@ -14,9 +14,7 @@ namespace MelreLin.Communication.Connect
     {
       try
       {
-        int result;
-
-        // Account name and user ID are required. Arguments after them are positional, so the log
+        // Account name and password are required. Arguments after them are positional, so the log
         // file must be given to pass a proxy.
         if (args == null || args.Length < 2)
         {
@@ -25,7 +23,7 @@ namespace MelreLin.Communication.Connect
         }
 
         string accountName = args[0];
-        string userId = args[1];
+        string password = args[1];
 
         if (args.Length > 2)
         {
@@ -38,10 +36,10 @@ namespace MelreLin.Communication.Connect
           userState = args[3];
         }
 
-        string applicationReference = null;
+        string appPassword = null;
         if (args.Length > 4)
         {
-          applicationReference = args[4];
+          appPassword = args[4];
         }
 
         String proxyAddress = "";
@@ -92,11 +90,10 @@ namespace MelreLin.Communication.Connect
         using (var client = new SkyDriveClient())
         {
           client.Log = new LocalLog();
-          client.Connect(accountName, userId, userState, applicationReference);
+          client.Connect(accountName, password, userState, appPassword);
         }
 
-        result = 0; // Success
-        return result;
+        return 0; // Success
       }
       catch (WebException ex)
       {
