@@ -40,7 +40,7 @@ namespace MelreLin
             get { return BuildType.Public; }
         }
 
-        public System.Drawing.Icon ApplicationIcon
+        public Icon ApplicationIcon
         {
             // Every read throws, so callers must not touch this property for this product.
             get { throw new NotSupportedException(); }
