@@ -13,7 +13,7 @@ namespace MelreLin.Communication.UI
     {
         [DllImport("user32.DLL", EntryPoint = "SendMessage")]
         [SuppressUnmanagedCodeSecurity]
-        private static extern IntPtr SendMessage(IntPtr wnd, int item, uint lpar, IntPtr rpar);
+        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, uint wParam, IntPtr lParam);
         
         private const int TVM_SETIMAGELIST = 0x1109;
         private const int TVM_GETITEM = 0x110C;
