@@ -52,7 +52,7 @@ namespace MelreLin.Communication.UI
                 Marshal.StructureToPtr(tvItem, itemPtr, false);
                 try
                 {
-                    SendMessage(treeNode.TreeView.Handle, TVM_SETITEM, (uint)0, itemPtr);
+                    SendMessage(treeNode.TreeView.Handle, TVM_SETITEM, 0, itemPtr);
                 }
                 finally
                 {
@@ -82,7 +82,7 @@ namespace MelreLin.Communication.UI
             Marshal.StructureToPtr(tvItem, itemPtr, false);
             try
             {
-                SendMessage(node.TreeView.Handle, TVM_SETITEM, (uint)0, itemPtr);
+                SendMessage(node.TreeView.Handle, TVM_SETITEM, 0, itemPtr);
             }
             finally
             {
@@ -109,7 +109,7 @@ namespace MelreLin.Communication.UI
             NodeState state;
             try
             {
-                SendMessage(node.TreeView.Handle, TVM_GETITEM, (uint)0, itemPtr);
+                SendMessage(node.TreeView.Handle, TVM_GETITEM, 0, itemPtr);
                 tvItem = (tagTVITEMA)Marshal.PtrToStructure(itemPtr, typeof(tagTVITEMA));
                 // The control writes into the same block, so it is read back; an index of 0 (no
                 // state image) is not a NodeState member.
