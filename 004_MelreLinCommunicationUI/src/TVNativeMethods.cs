@@ -150,8 +150,7 @@ namespace MelreLin.Communication.UI
 
             public override int GetHashCode()
             {
-                int hashCode;
-                hashCode = this.pszText == null ? 0 : this.pszText.GetHashCode();
+                int hashCode = this.pszText == null ? 0 : this.pszText.GetHashCode();
                 return (int)((long)this.mask ^ this.hItem.ToInt32() ^ (long)this.state ^ (long)this.stateMask ^ hashCode ^ this.cchTextMax ^ this.iImage ^ this.iSelectedImage ^ this.cChildren ^ this.lParam);
             }
         };
