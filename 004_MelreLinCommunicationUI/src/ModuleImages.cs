@@ -20,7 +20,7 @@ namespace MelreLin.Communication.UI
         /// <summary>
         /// Adding to the container lets the container dispose this component along with its owner.
         /// </summary>
-        public ModuleImages(System.ComponentModel.IContainer container)
+        public ModuleImages(IContainer container)
         {
             ///
             /// Required for Windows.Forms Class Composition Designer support

@@ -58,7 +58,7 @@ namespace MelreLin.Communication.UI.Controllers
             if (this.configData != null && !string.IsNullOrEmpty(this.configData.RootFolder))
             {
                 // Only the last path segment of the configured name is shown as the caption.
-                var rootFolder = System.IO.Path.GetFileName(this.configData.RootFolderName);
+                var rootFolder = Path.GetFileName(this.configData.RootFolderName);
 
                 lock (this.folders)
                 {
