@@ -1003,9 +1003,9 @@ namespace MelreLin
 
         protected bool paused;
 
-        internal virtual void PauseSync(bool flag)
+        internal virtual void PauseSync(bool paused)
         {
-            this.paused = flag;
+            this.paused = paused;
         }
 
         internal virtual bool GetPaused()

@@ -44,9 +44,9 @@ namespace MelreLin.Communication.UI.Model
                 module.UpdateAccountInfo();
         }
 
-        internal override void PauseSync(bool flag)
+        internal override void PauseSync(bool paused)
         {
-            module.PauseSync(flag);
+            module.PauseSync(paused);
         }
 
         internal override bool GetPaused()
