@@ -20,19 +20,19 @@ namespace MelreLin
 
         public static string Encode(string str)
         {
-            var str2 = Encode(str, new DESCryptoServiceProvider(), Key2);
-            var str3 = Decode(str2);
-            if (str3 != str)
+            var encoded = Encode(str, new DESCryptoServiceProvider(), Key2);
+            var decoded = Decode(encoded);
+            if (decoded != str)
                 return str;
-            return str2;
+            return encoded;
         }
 
         public static string Decode(string str)
         {
-            var str1 = Decode(str, new DESCryptoServiceProvider(), Key1);
-            if (str1 == str)
-                str1 = Decode(str, new DESCryptoServiceProvider(), Key2);
-            return str1;
+            var decoded = Decode(str, new DESCryptoServiceProvider(), Key1);
+            if (decoded == str)
+                decoded = Decode(str, new DESCryptoServiceProvider(), Key2);
+            return decoded;
         }
 
         public static string Encode(string str, SymmetricAlgorithm provider, params byte[] key)
@@ -45,8 +45,8 @@ namespace MelreLin
                 SetupProvider(provider, key);
                 var buffer = Encoding.Default.GetBytes(str);
                 var encryptor = provider.CreateEncryptor();
-                var barr1 = encryptor.TransformFinalBlock(buffer, 0, buffer.Length);
-                return Convert.ToBase64String(barr1);
+                var encrypted = encryptor.TransformFinalBlock(buffer, 0, buffer.Length);
+                return Convert.ToBase64String(encrypted);
             }
             catch
             {
@@ -64,8 +64,8 @@ namespace MelreLin
                 SetupProvider(provider, key);
                 var buffer = Convert.FromBase64String(str);
                 ICryptoTransform decryptor = provider.CreateDecryptor();
-                byte[] barr1 = decryptor.TransformFinalBlock(buffer, 0, buffer.Length);
-                return Encoding.Default.GetString(barr1);
+                byte[] decrypted = decryptor.TransformFinalBlock(buffer, 0, buffer.Length);
+                return Encoding.Default.GetString(decrypted);
             }
             catch
             {
