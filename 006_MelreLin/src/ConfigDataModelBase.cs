@@ -850,15 +850,15 @@ if (networkSettings.Count > 0)
 {
 var node = networkSettings[0];
 var proxyAddressAttr = node.Attributes["ProxyAddress"];
-var proxyAddressAdded = proxyAddressAttr != null;
+var hadProxyAddress = proxyAddressAttr != null;
 if (proxyAddressAttr == null)
 proxyAddressAttr = node.Attributes.Append(doc.CreateAttribute("ProxyAddress"));
 var proxyUsernameAttr = node.Attributes["ProxyUsername"];
-var proxyUsernameAdded = proxyUsernameAttr != null;
+var hadProxyUsername = proxyUsernameAttr != null;
 if (proxyUsernameAttr == null)
 proxyUsernameAttr = node.Attributes.Append(doc.CreateAttribute("ProxyUsername"));
 var proxyPasswordAttr = node.Attributes["ProxyPassword"];
-var proxyPasswordAdded = proxyPasswordAttr != null;
+var hadProxyPassword = proxyPasswordAttr != null;
 if (proxyPasswordAttr == null)
 proxyPasswordAttr = node.Attributes.Append(doc.CreateAttribute("ProxyPassword"));
 var autoDetectProxyAttr = node.Attributes["AutoDetectProxy"];
@@ -871,7 +871,7 @@ helper.SetValue(proxyAddressAttr, proxyAddress);
 else
 {
 node.Attributes.Remove(proxyAddressAttr);
-if (proxyAddressAdded)
+if (hadProxyAddress)
 helper.Changed();
 }
 if (!string.IsNullOrEmpty(proxyUsername))
@@ -879,7 +879,7 @@ helper.SetValue(proxyUsernameAttr, proxyUsername);
 else
 {
 node.Attributes.Remove(proxyUsernameAttr);
-if (proxyUsernameAdded)
+if (hadProxyUsername)
 helper.Changed();
 }
 if (!string.IsNullOrEmpty(proxyPassword))
@@ -895,7 +895,7 @@ helper.SetValue(proxyPasswordAttr, CryptographyHelpers.Encode(proxyPassword));
 else
 {
 node.Attributes.Remove(proxyPasswordAttr);
-if (proxyPasswordAdded)
+if (hadProxyPassword)
 helper.Changed();
 }
 }
