@@ -765,10 +765,10 @@ else
 helper.SetValue(passwordAttr, CryptographyHelpers.Encode(fileSystemPassword));
 }
 
-var driveLetter = node.Attributes["DriveLetter"];
-if (driveLetter == null)
-driveLetter = node.Attributes.Append(doc.CreateAttribute("DriveLetter"));
-helper.SetValue(driveLetter, this.driveLetter);
+var driveLetterAttr = node.Attributes["DriveLetter"];
+if (driveLetterAttr == null)
+driveLetterAttr = node.Attributes.Append(doc.CreateAttribute("DriveLetter"));
+helper.SetValue(driveLetterAttr, this.driveLetter);
 var firstRunFilter = node.Attributes["FirstRunFilter"];
 if (firstRunFilter == null)
 firstRunFilter = node.Attributes.Append(doc.CreateAttribute("FirstRunFilter"));
