@@ -919,9 +919,9 @@ internal virtual void DetectProxy(bool setupTimerIfNeed)
 {
 }
 
-internal virtual void PauseSync(bool flag)
+internal virtual void PauseSync(bool paused)
 {
-paused = flag;
+this.paused = paused;
 }
 
 internal virtual bool GetPaused()
