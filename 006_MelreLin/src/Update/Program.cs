@@ -334,7 +334,7 @@ namespace MelreLin.Update
 
         private static void UpdateConfigFiles()
         {
-            foreach (string configPath in Directory.GetFiles(Path.GetDirectoryName(FileUtils.EntryFile), "MelreLin.Service.exe.config"))
+            foreach (string configPath in Directory.GetFiles(Path.GetDirectoryName(FileUtils.EntryFile), Constants.ServiceConfigFile))
             {
                 //load current configuration
                 ConfigDataModelBase oldConfig = new ConfigDataModelBase(configPath, OldRootNode); // < 1.2 config data destination
@@ -361,7 +361,7 @@ namespace MelreLin.Update
                 newDefaultConfig.SaveConfigFile(false);
             }
 
-            foreach (string uiConfigPath in Directory.GetFiles(Path.GetDirectoryName(FileUtils.EntryFile), "MelreLin.TrayIcon.exe.config"))
+            foreach (string uiConfigPath in Directory.GetFiles(Path.GetDirectoryName(FileUtils.EntryFile), Constants.UIConfigFile))
             {
                 //save default UI configuration
                 string defaultConfigData = ResourceHelper.GetResourceString(UIConfigResourceName);
