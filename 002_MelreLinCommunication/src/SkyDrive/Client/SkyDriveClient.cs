@@ -80,7 +80,7 @@ namespace MelreLin.Communication.SkyDrive.Client
             {
                 if (connected)
                     return false;
-                api.LonginSkydrive(user, string.IsNullOrEmpty(appPassword) ? password : appPassword, state);
+                api.LoginSkydrive(user, string.IsNullOrEmpty(appPassword) ? password : appPassword, state);
                 connected = true;
                 if (log != null)
                     log.LogInfo("Signed in to OneDrive as {0}", user);

@@ -61,9 +61,9 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
             hasLogin = false;
         }
 
-        public void LonginSkydrive(string username, string password, string cookies)
+        public void LoginSkydrive(string username, string password, string cookies)
         {
-            if (!LonginSkydrive(username, password, cookies, true))
+            if (!LoginSkydrive(username, password, cookies, true))
             {
                 // Turns a false result, more than 20 cookies after a failed check, into the same
                 // kind of 401 error.
@@ -71,7 +71,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
             }
         }
 
-        public bool LonginSkydrive(string username, string password, string cookies, bool isKeepLogin)
+        public bool LoginSkydrive(string username, string password, string cookies, bool isKeepLogin)
         {
             System.GC.Collect();
 
