@@ -166,7 +166,7 @@ namespace MelreLin.Communication.SkyDrive.Client
         private WebFolderInfo CreateFolder(string name, string parentId, string parentPath)
         {
             string json;
-            if (!api.CreateFoler(name, parentId, api.Cid, out json))
+            if (!api.CreateFolder(name, parentId, api.Cid, out json))
                 throw new Exception(string.Format("(403) Can't create folder '{0}/{1}'.", parentPath, name));
             return (WebFolderInfo)ToItem(JsonConvert.DeserializeObject<Items.Child>(json), parentPath);
         }

@@ -162,7 +162,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
         /// Returns true whenever the request completes without throwing, whatever the JSON says.
         /// Any exception gives false with respJson left empty.
         /// </summary>
-        public bool CreateFoler(string folderName, string parentId, string cid, out string respJson)
+        public bool CreateFolder(string folderName, string parentId, string cid, out string respJson)
         {
             respJson = "";
             try
