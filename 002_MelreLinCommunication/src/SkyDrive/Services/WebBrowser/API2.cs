@@ -75,7 +75,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
         {
             System.GC.Collect();
 
-            bool autheticated = false;
+            bool authenticated = false;
             if (!String.IsNullOrEmpty(cookies))
             {
                 CookieCollection curCookies = httpLib.GetCurrentCookies();
@@ -83,7 +83,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
                 // More than three ';'-separated entries in the saved cookie string counts as
                 // already signed in, and the form sign-in below is skipped. With three or fewer,
                 // the cookies are still added, but the full sign-in runs on top of them.
-                autheticated = cookieArray.Length > 3;
+                authenticated = cookieArray.Length > 3;
                 foreach (string c in cookieArray)
                 {
                     // Each saved entry is scoped to .live.com and marked Secure and HttpOnly
@@ -96,7 +96,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
                 }
             }
 
-            if (!autheticated)
+            if (!authenticated)
             {
                 string mainHtml = httpLib.GetUrlRespHtml("https://onedrive.live.com/?gologin=1");
                 string loginSrfUrl = ExtractLoginSrfUrl(mainHtml);
@@ -600,11 +600,11 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
             }
             p1 += str.Length;
             string item = html.Substring(p1, p2 - p1);
-            var filesCong = JsonConvert.DeserializeObject<FilesConfig>(item);
-            if (filesCong != null)
+            var filesConfig = JsonConvert.DeserializeObject<FilesConfig>(item);
+            if (filesConfig != null)
             {
-                this.canary = filesCong.canary;
-                this.appId = filesCong.appId;
+                this.canary = filesConfig.canary;
+                this.appId = filesConfig.appId;
                 this.httpLib.RemoveCookieVersion();
             }
         }
