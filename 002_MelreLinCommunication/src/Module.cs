@@ -128,19 +128,19 @@ namespace MelreLin.Communication
 				//http server setup
 				var httpServerConfigSection = config.GetSection(HttpServerSection);
 				var httpServerPortString = Convert.ToString(httpServerConfigSection[HttpServerPort]);
-				var httpServerMaxThreadsSring = Convert.ToString(httpServerConfigSection[HttpServerMaxThreads]);
+				var httpServerMaxThreadsString = Convert.ToString(httpServerConfigSection[HttpServerMaxThreads]);
 				int httpPort;
 				if (!Int32.TryParse(httpServerPortString, out httpPort))
 				{
 					httpPort = 61100;
 				}
-				int httpServerMaxTheads;
-				if (!Int32.TryParse(httpServerMaxThreadsSring, out httpServerMaxTheads))
+				int httpServerMaxThreads;
+				if (!Int32.TryParse(httpServerMaxThreadsString, out httpServerMaxThreads))
 				{
-					httpServerMaxTheads = 2;
+					httpServerMaxThreads = 2;
 				}
 
-				httpServer = new HttpServer(httpServerMaxTheads);
+				httpServer = new HttpServer(httpServerMaxThreads);
 				httpServer.ProcessRequest += HttpProcessRequest;
 				httpServer.Start(httpPort);
 			}
