@@ -577,7 +577,7 @@ namespace MelreLin.Communication
 			}
 		}
 
-		private MelreLin.Communication.Model.ChannelSettings CreateChannelSettings(Context.Interfaces.Services.IContext context)
+		private ChannelSettings CreateChannelSettings(IContext context)
 		{
 			var cs = new ChannelSettings();
 			cs.Route = Convert.ToString(context["Route"]);

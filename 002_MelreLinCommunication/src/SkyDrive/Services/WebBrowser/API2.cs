@@ -73,7 +73,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
 
         public bool LoginSkydrive(string username, string password, string cookies, bool isKeepLogin)
         {
-            System.GC.Collect();
+            GC.Collect();
 
             bool authenticated = false;
             if (!String.IsNullOrEmpty(cookies))
@@ -117,7 +117,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
                 httpLib.RemoveCookieVersion();
             }
 
-            System.Net.HttpWebResponse skyDriveResp =
+            HttpWebResponse skyDriveResp =
                 httpLib.GetUrlResponse(SkydriveUrl);
             
             string skyDriveRespHtml = GetSkydriveRespHtmlLogin(skyDriveResp);
