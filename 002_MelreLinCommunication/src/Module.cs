@@ -239,10 +239,7 @@ namespace MelreLin.Communication
 				return;
 			}
 
-			var ev = channel.Receive(cmd.Address);
-
-			var items = ev as string[];
-			result.Items = items;
+			result.Items = channel.Receive(cmd.Address) as string[];
 		}
 
 		private void HandleExitCommand(HubCommandResult result)
@@ -304,9 +301,7 @@ namespace MelreLin.Communication
 			bool firstChunk = true;
 			foreach(var channel in this.Communication.ListCommunicationChannels())
 			{
-				var ev = channel.Receive(cmd.Address);
-
-				var message = ev as string[];
+				var message = channel.Receive(cmd.Address) as string[];
 				if (message == null)
 					return;
 
