@@ -244,24 +244,20 @@ namespace MelreLin.Communication
 
 		private void HandleExitCommand(HubCommandResult result)
 		{
-			ThreadStart ts = null;
 			var start = (IStartupObject) manager.GetService(typeof (IStartupObject));
 			if (start == null)
 				start = manager as IStartupObject;
 
 			if (start != null)
 			{
-				if (ts == null)
+				ThreadStart ts = () =>
 				{
-					ts = () =>
+					if (start.QueryClose())
 					{
-						if (start.QueryClose())
-						{
-							start.Dispose();
-							Environment.Exit(0);
-						}
-					};
-				}
+						start.Dispose();
+						Environment.Exit(0);
+					}
+				};
 
 				(new Thread(ts) {IsBackground = true}).Start();
 
