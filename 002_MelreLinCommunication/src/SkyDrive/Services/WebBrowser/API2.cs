@@ -403,8 +403,7 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
 
             // The service returns the moved item's new id, and it replaces the caller's id. If
             // "newId" is not found, the caller's id becomes null.
-            string value = GetJsonAttributeValue(responseText, "newId\":\"");
-            itemId = value;
+            itemId = GetJsonAttributeValue(responseText, "newId\":\"");
         }
 
         public void RenameFile(string itemId, string newName)
@@ -611,13 +610,12 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
 
         private string GetCreateFolderPostData(string folderName, string parentId, string cid)
         {
-            return (("{\"parentId\":\"" + parentId + "\",\"cid\":\"" + cid + "\",\"group\":0,\"name\":\"" + folderName + "\",\"permissionsInfo\":null}"));
+            return "{\"parentId\":\"" + parentId + "\",\"cid\":\"" + cid + "\",\"group\":0,\"name\":\"" + folderName + "\",\"permissionsInfo\":null}";
         }
 
         private string GetGetItemsUrl(string folderId, string folderCid, int from)
         {
-            string getItemsUrl = "";
-            getItemsUrl = "https://skyapi.onedrive.live.com/API/2/GetItems?";
+            string getItemsUrl = "https://skyapi.onedrive.live.com/API/2/GetItems?";
             // The folder id has '!' encoded and is then lower-cased, while lid below uses the
             // upper-cased id. The root folder sends an empty lid.
             getItemsUrl += "id=" + httpLib.EncodeExclamationSign(folderId).ToLower();
@@ -842,7 +840,6 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
             using (Stream stream = resp.GetResponseStream())
             {
                 StreamReader streamReader = new StreamReader(stream);
-                int line = 0;
                 string str = "";
                 while (!streamReader.EndOfStream)
                 {
@@ -850,7 +847,6 @@ namespace MelreLin.Communication.SkyDrive.Services.WebBrowser
                     // add guard against huge responses which cause us to run out of memory
                     if (str.Length <= MaxLineSize)
                         sb.Append(str);
-                    line += 1;
                 }
                 return sb.ToString();
             }
