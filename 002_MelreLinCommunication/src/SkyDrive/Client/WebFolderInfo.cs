@@ -17,11 +17,11 @@ namespace MelreLin.Communication.SkyDrive.Client {
         /// </summary>
         public bool IsRoot {
             get {
-                bool c = false;
+                bool isRoot = false;
                 if (!string.IsNullOrEmpty(this.Path)) {
-                    c = (this.Path.LastIndexOf('/') == 0);
+                    isRoot = (this.Path.LastIndexOf('/') == 0);
                 }
-                return c;
+                return isRoot;
             }
         }
 
