@@ -95,7 +95,7 @@ namespace MelreLin.Communication
             {
                 // Matches IDs with ordinal, case-sensitive string equality; returns null when no
                 // channel matches.
-                if (!(channel.ID == channelId)) continue;
+                if (channel.ID != channelId) continue;
                 return channel;
             }
             return null;
