@@ -813,11 +813,11 @@ namespace MelreLin.Communication.Channels
                     if (File.Exists(filePath))
                     {
                         // The file holds one address per line in UTF-8, as written below.
-                        var addessesCache = File.ReadAllLines(filePath, Encoding.UTF8);
-                        if (addessesCache != null && addessesCache.Length > 0)
+                        var addressesCache = File.ReadAllLines(filePath, Encoding.UTF8);
+                        if (addressesCache != null && addressesCache.Length > 0)
                         {
                             this.log.LogInfo("Return buffered messages from {0} channel.", this.ID);
-                            return addessesCache;
+                            return addressesCache;
                         }
                     }
                 }
