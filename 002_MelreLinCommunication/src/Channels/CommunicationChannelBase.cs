@@ -800,7 +800,7 @@ namespace MelreLin.Communication.Channels
             {
                 var addresses = new List<string>();
 
-                var newRows = new List<IDataRow>();
+                var deletedRows = new List<IDataRow>();
                 var existRows = new List<IDataRow>();
                 var newAddresses = new List<string>();
 
@@ -862,7 +862,7 @@ namespace MelreLin.Communication.Channels
                             continue;
                         }
 
-                        newRows.Add(row);
+                        deletedRows.Add(row);
 
                         var address = new MessageAddress(path, "Delete");
                         path = address.ToString();
@@ -885,7 +885,7 @@ namespace MelreLin.Communication.Channels
 
                 if (!this.populateError)
                 {
-                    foreach (IDataRow row in newRows)
+                    foreach (IDataRow row in deletedRows)
                     {
                         this.driveTable.Delete(row);
                     }
@@ -957,13 +957,13 @@ namespace MelreLin.Communication.Channels
 
                 this.dataSource.Flush();
 
-                if (newRows.Count == 0 && existRows.Count == 0 && newAddresses.Count == 0)
+                if (deletedRows.Count == 0 && existRows.Count == 0 && newAddresses.Count == 0)
                 {
                     this.log.LogInfo("No changes on {0}.", this.ID);
                 }
                 else
                 {
-                    this.log.LogInfo("Get new messages on {0}: {1} item(s) to delete, {2} items(s) to update, {3} renamed item(s).", this.ID, newRows.Count, existRows.Count, newAddresses.Count);
+                    this.log.LogInfo("Get new messages on {0}: {1} item(s) to delete, {2} items(s) to update, {3} renamed item(s).", this.ID, deletedRows.Count, existRows.Count, newAddresses.Count);
                 }
 
                 return result;
