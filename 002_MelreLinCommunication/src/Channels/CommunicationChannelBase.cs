@@ -802,7 +802,7 @@ namespace MelreLin.Communication.Channels
 
                 var deletedRows = new List<IDataRow>();
                 var existRows = new List<IDataRow>();
-                var newAddresses = new List<string>();
+                var renamedAddresses = new List<string>();
 
                 //// Проверяем сохраненные на диски пути
                 string filePath = Path.Combine(this.dataFolder, Path.ChangeExtension(this.name, ".txt"));
@@ -926,7 +926,7 @@ namespace MelreLin.Communication.Channels
                 }
 
                 //// Фиксируем переименованные
-                newAddresses.AddRange(this.renamed);
+                renamedAddresses.AddRange(this.renamed);
                 this.renamed.Clear();
 
                 // Addresses are sorted in descending order, so children come before their parent
@@ -934,7 +934,7 @@ namespace MelreLin.Communication.Channels
                 // sort.
                 addresses.Sort();
                 addresses.Reverse();
-                addresses.AddRange(newAddresses);
+                addresses.AddRange(renamedAddresses);
                 string[] result = addresses.ToArray();
 
                 try
@@ -957,13 +957,13 @@ namespace MelreLin.Communication.Channels
 
                 this.dataSource.Flush();
 
-                if (deletedRows.Count == 0 && existRows.Count == 0 && newAddresses.Count == 0)
+                if (deletedRows.Count == 0 && existRows.Count == 0 && renamedAddresses.Count == 0)
                 {
                     this.log.LogInfo("No changes on {0}.", this.ID);
                 }
                 else
                 {
-                    this.log.LogInfo("Get new messages on {0}: {1} item(s) to delete, {2} items(s) to update, {3} renamed item(s).", this.ID, deletedRows.Count, existRows.Count, newAddresses.Count);
+                    this.log.LogInfo("Get new messages on {0}: {1} item(s) to delete, {2} items(s) to update, {3} renamed item(s).", this.ID, deletedRows.Count, existRows.Count, renamedAddresses.Count);
                 }
 
                 return result;
