@@ -724,14 +724,14 @@ namespace MelreLin.Communication.Channels
                     }
 
                     string name = path.Substring(parentPathLength);
-                    int spreadIndex = name.IndexOf(MessageAddress.PathSeparator);
+                    int separatorIndex = name.IndexOf(MessageAddress.PathSeparator);
                     int length = name.Length;
                     // Only direct child folders are kept: the remaining name has a single
                     // separator, at its end and not at the start. For example, with parent "a/",
                     // "a/b/" gives "b", but "a/b/c/" and "a/f.txt" are skipped.
-                    if (spreadIndex < 0 || spreadIndex >= length - 1)
+                    if (separatorIndex < 0 || separatorIndex >= length - 1)
                     {
-                        if (spreadIndex == length - 1 && spreadIndex > 0)
+                        if (separatorIndex == length - 1 && separatorIndex > 0)
                         {
                             nodes.Add(this.RewritePartToExternal(name.Substring(0, length - 1)));
                         }
