@@ -845,7 +845,7 @@ namespace MelreLin.Communication.Channels
                     string path = Convert.ToString(row[PathFieldIndex]);
                     // The root row is only restamped and never reported; index 0 here is the first
                     // character of the path.
-                    if (path.Length == 1 && path[PathFieldIndex] == MessageAddress.PathSeparator)
+                    if (path.Length == 1 && path[0] == MessageAddress.PathSeparator)
                     {
                         rootRow = row;
                         continue;
