@@ -488,12 +488,10 @@ namespace MelreLin.Communication.Channels
 
                     if (isRecursive)
                     {
-                        string[] selectMessages = this.SelectChildren(address.ResourceAddress);
-                        return selectMessages;
+                        return this.SelectChildren(address.ResourceAddress);
                     }
 
-                    string[] foldersMessages = this.SelectSubFolders(address.ResourceAddress);
-                    return foldersMessages;
+                    return this.SelectSubFolders(address.ResourceAddress);
                 }
 
                 var message = new SimpleMessage();
