@@ -45,7 +45,7 @@ namespace MelreLin.Communication.Channels
         /// </summary>
         private const long Limit10GB = 1024L * 1024L * 1024L * 10L;
         private const int BitsFileSize = 50 * 1000 * 1000;
-        private const int MediaScanTimeInMunutes = 20;
+        private const int MediaScanTimeInMinutes = 20;
         private const int MaxPopulateThreads = 10;
         private const int ListSubWebFolderItemsRetryCount = 3;
         private const int ItemFieldIndex = 1;
@@ -796,12 +796,12 @@ namespace MelreLin.Communication.Channels
                                          contentType.StartsWith("video", StringComparison.InvariantCultureIgnoreCase);
                             // Media with a null stored date whose listed added and modified dates
                             // match keeps null while the listed modified date is within the last
-                            // MediaScanTimeInMunutes. The server may still change such files, so
+                            // MediaScanTimeInMinutes. The server may still change such files, so
                             // they are not reported as modified.
                             if(media && !itemOld.DateModified.HasValue && CompareDates(item.DateAdded, item.DateModified, true)
                                 && item.DateModified.HasValue)
                             {
-                                if (item.DateModified.Value > DateTime.UtcNow.AddMinutes(-MediaScanTimeInMunutes))
+                                if (item.DateModified.Value > DateTime.UtcNow.AddMinutes(-MediaScanTimeInMinutes))
                                     item.DateModified = null;
                             }
                         }
