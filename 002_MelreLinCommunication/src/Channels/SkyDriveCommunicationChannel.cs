@@ -814,7 +814,7 @@ namespace MelreLin.Communication.Channels
                     if (row != null) //renaming file found
                     {
                         // Column 0 holds the row's internal path.
-                        string oldPath = Convert.ToString(row[0]);
+                        string oldPath = Convert.ToString(row[PathFieldIndex]);
                         RenamePathRows(oldPath, path, false);
 
                         MessageAddress ma = new MessageAddress(GetExternalAddress(oldPath), GetExternalAddress(path), "Rename");
@@ -823,7 +823,7 @@ namespace MelreLin.Communication.Channels
                     else
                     {
                         row = driveTable.Create(path);
-                        row[0] = path;
+                        row[PathFieldIndex] = path;
                         version += 1;
                     }
                 }
@@ -918,7 +918,7 @@ namespace MelreLin.Communication.Channels
                     if (listening != 1 || disposed)
                         throw new Exception("MarkPathRowsUnchanged Aborted");
 
-                    string path0 = Convert.ToString(r[0]);
+                    string path0 = Convert.ToString(r[PathFieldIndex]);
                     if (path0.StartsWith(path))
                     {
                         r[VersionFieldIndex] = version;
@@ -962,7 +962,7 @@ namespace MelreLin.Communication.Channels
                 if (row == null)
                 {
                     row = driveTable.Create(path);
-                    row[0] = path;
+                    row[PathFieldIndex] = path;
                 }
                 row[ItemFieldIndex] = SerializeItem(item);
                 row[VersionFieldIndex] = tableVersion;
@@ -1262,7 +1262,7 @@ namespace MelreLin.Communication.Channels
                 rename = false;
                 foreach (IDataRow r in driveTable)
                 {
-                    string path0 = Convert.ToString(r[0]);
+                    string path0 = Convert.ToString(r[PathFieldIndex]);
                     if (path0 == oldPath || (oldPath.EndsWith(MessageAddress.PathSeparator.ToString()) && path0.StartsWith(oldPath)))
                     {
                         string newPath = path + path0.Substring(oldPath.Length);
@@ -1271,7 +1271,7 @@ namespace MelreLin.Communication.Channels
                         IDataRow row0 = driveTable.Find(newPath);
                         if (row0 != null)
                             driveTable.Delete(row0);
-                        r[0] = newPath;
+                        r[PathFieldIndex] = newPath;
                         r[ItemFieldIndex] = SerializeItem(item);
                         driveTable.Update(r);
                         if (row0 != null)
