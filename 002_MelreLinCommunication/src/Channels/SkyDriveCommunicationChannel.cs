@@ -918,8 +918,8 @@ namespace MelreLin.Communication.Channels
                     if (listening != 1 || disposed)
                         throw new Exception("MarkPathRowsUnchanged Aborted");
 
-                    string path0 = Convert.ToString(r[PathFieldIndex]);
-                    if (path0.StartsWith(path))
+                    string rowPath = Convert.ToString(r[PathFieldIndex]);
+                    if (rowPath.StartsWith(path))
                     {
                         r[VersionFieldIndex] = version;
                         driveTable.Update(r);
@@ -1262,10 +1262,10 @@ namespace MelreLin.Communication.Channels
                 rename = false;
                 foreach (IDataRow r in driveTable)
                 {
-                    string path0 = Convert.ToString(r[PathFieldIndex]);
-                    if (path0 == oldPath || (oldPath.EndsWith(MessageAddress.PathSeparator.ToString()) && path0.StartsWith(oldPath)))
+                    string rowPath = Convert.ToString(r[PathFieldIndex]);
+                    if (rowPath == oldPath || (oldPath.EndsWith(MessageAddress.PathSeparator.ToString()) && rowPath.StartsWith(oldPath)))
                     {
-                        string newPath = path + path0.Substring(oldPath.Length);
+                        string newPath = path + rowPath.Substring(oldPath.Length);
                         WebFolderItemInfo item = DeserializeItem(r[ItemFieldIndex]);
                         item.Path = TranslatePath(newPath, root);
                         IDataRow row0 = driveTable.Find(newPath);
@@ -1461,7 +1461,7 @@ namespace MelreLin.Communication.Channels
 
         private void SendToSkyDrive(SimpleMessage message)
         {
-            string path0 = message.To;
+            string address = message.To;
             message.To = GetInternalAddress(message.To);
             string rootFolder = MessageAddress.GetFolderName(message.To);
             EnsureFolder(rootFolder);
@@ -1470,7 +1470,7 @@ namespace MelreLin.Communication.Channels
             // several attachments each get an address built from their own path.
             if (message.Attachments.Count == 1)
             {
-                UploadFileToSkyDrive(rootFolder, message.Attachments[0], path0);
+                UploadFileToSkyDrive(rootFolder, message.Attachments[0], address);
                 return;
             }
 
