@@ -149,9 +149,9 @@ namespace MelreLin.Communication.Channels
                 return;
             }
 
-            ProgressEventArgs q = new ProgressEventArgs(e.FileName, e.Address, e.BytesSent, e.TotalBytesToSend, "Uploading");
-            OnProgress(q);
-            e.Cancel = q.Cancel;
+            ProgressEventArgs args = new ProgressEventArgs(e.FileName, e.Address, e.BytesSent, e.TotalBytesToSend, "Uploading");
+            OnProgress(args);
+            e.Cancel = args.Cancel;
         }
 
         #endregion
@@ -1078,9 +1078,9 @@ namespace MelreLin.Communication.Channels
                                                 if (listening != 1)
                                                     throw new Exception("Not listening");
 
-                                                ProgressEventArgs q = new ProgressEventArgs(attach.FileName, address, position, fileInfo.Size, "Downloading");
-                                                OnProgress(q);
-                                                if (q.Cancel)
+                                                ProgressEventArgs args = new ProgressEventArgs(attach.FileName, address, position, fileInfo.Size, "Downloading");
+                                                OnProgress(args);
+                                                if (args.Cancel)
                                                     throw new InvalidOperationException("Download operation cancelled.");
                                             };
                 FileUtils.CopyStream(source, content, progress);
