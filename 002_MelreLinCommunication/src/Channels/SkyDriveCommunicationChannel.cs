@@ -354,8 +354,8 @@ namespace MelreLin.Communication.Channels
         /// </summary>
         private bool PopulateWait(TimeSpan waitTo)
         {
-            TimeSpan t = new TimeSpan(0);
-            while (t < waitTo)
+            TimeSpan waited = new TimeSpan(0);
+            while (waited < waitTo)
             {
                 if (listening != 1 || disposed)
                     return false;
@@ -374,21 +374,21 @@ namespace MelreLin.Communication.Channels
                 }
 
                 count--;
-                int t1;
+                int waitSeconds;
 
                 if (count >= populateThreadMap.Length)
-                    t1 = populateThreadMap[populateThreadMap.Length - 1];
+                    waitSeconds = populateThreadMap[populateThreadMap.Length - 1];
                 else
-                    t1 = populateThreadMap[count];
+                    waitSeconds = populateThreadMap[count];
 
                 if (waitHandle == null)
                 {
-                    Thread.Sleep(t1 * 1000);
-                    t += TimeSpan.FromSeconds(t1);
+                    Thread.Sleep(waitSeconds * 1000);
+                    waited += TimeSpan.FromSeconds(waitSeconds);
                 }
-                else if (!waitHandle.WaitOne(t1 * 1000, false))
+                else if (!waitHandle.WaitOne(waitSeconds * 1000, false))
                 {
-                    t += TimeSpan.FromSeconds(t1);
+                    waited += TimeSpan.FromSeconds(waitSeconds);
                 }
             }
 
