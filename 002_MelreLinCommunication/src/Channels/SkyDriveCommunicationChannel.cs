@@ -245,8 +245,7 @@ namespace MelreLin.Communication.Channels
             if (HasData)
                 Interlocked.Increment(ref tableVersion);
 
-            Exception e = null;
-            Interlocked.Exchange(ref populateException, e);
+            Interlocked.Exchange(ref populateException, null);
 
             try
             {
