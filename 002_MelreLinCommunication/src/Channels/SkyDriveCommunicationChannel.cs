@@ -362,7 +362,7 @@ namespace MelreLin.Communication.Channels
                 int count = populateThreadCount;
                 if (count <= 0)
                 {
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
 
                     // The 100 ms pause catches a worker that was queued just as the count hit
                     // zero; restarted work counts as not finished.
@@ -1562,11 +1562,11 @@ namespace MelreLin.Communication.Channels
         /// </summary>
         private string GetAlternateFileName(string folder, string fileName)
         {
-            string name = System.IO.Path.GetFileNameWithoutExtension(fileName);
-            string ext = System.IO.Path.GetExtension(fileName);
+            string name = Path.GetFileNameWithoutExtension(fileName);
+            string ext = Path.GetExtension(fileName);
             for (int i = 1; i <= 100; i++)
             {
-                string name0 = System.IO.Path.ChangeExtension(name + " (" + i.ToString() + ")", ext);
+                string name0 = Path.ChangeExtension(name + " (" + i.ToString() + ")", ext);
                 string path = MessageAddress.Combine(folder, name0);
                 if (GetWebFolderItemInfo(path) == null)
                     return name0;
