@@ -1626,30 +1626,30 @@ namespace MelreLin.Communication.Channels
                 }
                 else
                 {
-                    string p0 = folder.Substring(0, i + 1);
-                    WebFolderInfo folderInfo0 = EnsureFolder(p0);
-                    if (folderInfo0 == null)
+                    string parentFolder = folder.Substring(0, i + 1);
+                    WebFolderInfo parentFolderInfo = EnsureFolder(parentFolder);
+                    if (parentFolderInfo == null)
                         return null;
 
-                    string f0 = folder.Substring(i + 1, folder.Length - i - 2);
+                    string folderName = folder.Substring(i + 1, folder.Length - i - 2);
                     try
                     {
-                        itemInfo = skyDriveClient.CreateSubWebFolder(f0, folderInfo0);
+                        itemInfo = skyDriveClient.CreateSubWebFolder(folderName, parentFolderInfo);
                     }
                     catch (Exception e)
                     {
                         if (!e.Message.Contains("403"))
                             throw;
-                        itemInfo = FindSubFolderItem(f0, folderInfo0) as WebFolderInfo;
+                        itemInfo = FindSubFolderItem(folderName, parentFolderInfo) as WebFolderInfo;
                         if (itemInfo == null)
                             throw;
                     }
 
                     // Creating a subfolder changes the parent's date on the server, so the stored
                     // parent and its ancestors take the new date to avoid a rescan.
-                    folderInfo0.DateModified = itemInfo.DateModified;
-                    CreateWebFolderItemInfo(p0, folderInfo0);
-                    UpdateParentFolderItems(p0, itemInfo.DateModified);
+                    parentFolderInfo.DateModified = itemInfo.DateModified;
+                    CreateWebFolderItemInfo(parentFolder, parentFolderInfo);
+                    UpdateParentFolderItems(parentFolder, itemInfo.DateModified);
                 }
 
                 CreateWebFolderItemInfo(folder, itemInfo);
