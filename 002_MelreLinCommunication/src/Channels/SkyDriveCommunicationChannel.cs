@@ -1743,35 +1743,35 @@ namespace MelreLin.Communication.Channels
             if (count == 0)
                 return name;
 
-            char q = (char)0x2024; //Looks like a period
+            char lookalike = (char)0x2024; //Looks like a period
 
             if (name[0] == '.')
-                name = q + name.Substring(1);
+                name = lookalike + name.Substring(1);
 
             if (name[0] == ' ')
             {
-                char q0 = (char)0xa0; //NO-BREAK SPACE
-                name = q0 + name.Substring(1); 
+                char noBreakSpace = (char)0xa0; //NO-BREAK SPACE
+                name = noBreakSpace + name.Substring(1); 
             }
 
             if (name[count - 1] == '.')
-                name = name.Substring(0, name.Length - 1) + q;
+                name = name.Substring(0, name.Length - 1) + lookalike;
 
-            char semicolon = (char)0x003b;
+            char original = (char)0x003b;
             // Both arguments are the same character, so this replacement changes nothing.
-            name = name.Replace(semicolon, '\x003b');
+            name = name.Replace(original, '\x003b');
 
-            semicolon = (char)0xff1f;
-            q = (char)0x203d;
-            name = name.Replace(semicolon, q);
+            original = (char)0xff1f;
+            lookalike = (char)0x203d;
+            name = name.Replace(original, lookalike);
 
-            semicolon = (char)0xff1b;
-            q = (char)0x003b;
-            name = name.Replace(semicolon, q);
+            original = (char)0xff1b;
+            lookalike = (char)0x003b;
+            name = name.Replace(original, lookalike);
 
-            semicolon = (char)0xff5c;
-            q = (char)0x2502;
-            name = name.Replace(semicolon, q);
+            original = (char)0xff5c;
+            lookalike = (char)0x2502;
+            name = name.Replace(original, lookalike);
 
             return name;
         }
@@ -1782,11 +1782,11 @@ namespace MelreLin.Communication.Channels
         /// </summary>
         protected override string GetExternalAddress(string address)
         {
-            char q = (char)0x2024;
-            address = MessageAddress.ChangeExtension(address, q + "cs", ".cs");
-            address = MessageAddress.ChangeExtension(address, q + "vb", ".vb");
-            address = MessageAddress.ChangeExtension(address, q + "asax", ".asax");
-            address = MessageAddress.ChangeExtension(address, q + "config", ".config");
+            char periodLookalike = (char)0x2024;
+            address = MessageAddress.ChangeExtension(address, periodLookalike + "cs", ".cs");
+            address = MessageAddress.ChangeExtension(address, periodLookalike + "vb", ".vb");
+            address = MessageAddress.ChangeExtension(address, periodLookalike + "asax", ".asax");
+            address = MessageAddress.ChangeExtension(address, periodLookalike + "config", ".config");
             string[] parts = address.Split(MessageAddress.PathSeparator);
             for (int i = 0; i < parts.Length; i++)
             {
@@ -1808,15 +1808,15 @@ namespace MelreLin.Communication.Channels
             if (count == 0)
                 return name;
 
-            char q = (char)0x2024; //Looks like a period
-            if (name[0] == q)
+            char lookalike = (char)0x2024; //Looks like a period
+            if (name[0] == lookalike)
                 name = "." + name.Substring(1);
 
-            char q0 = (char)0xa0; //NO-BREAK SPACE
-            if (name[0] == q0)
+            char noBreakSpace = (char)0xa0; //NO-BREAK SPACE
+            if (name[0] == noBreakSpace)
                 name = " " + name.Substring(1); 
 
-            if (name[count - 1] == q)
+            if (name[count - 1] == lookalike)
                 name = name.Substring(0, name.Length - 1) + ".";
 
             char semicolon = ';';
@@ -1831,18 +1831,18 @@ namespace MelreLin.Communication.Channels
                 }
             if (unicodeChars)
             {
-                char q1 = (char)0xff1b;
-                name = name.Replace(semicolon, q1);
+                char fullwidthSemicolon = (char)0xff1b;
+                name = name.Replace(semicolon, fullwidthSemicolon);
             }
             else
                 name = name.Replace(semicolon, '\x003b');
 
-            q = (char)0x203d;
-            char semicolon1 = (char)0xff1f;
-            name = name.Replace(q, semicolon1);
-            q = (char)0x2502;
-            semicolon1 = (char)0xff5c;
-            name = name.Replace(q, semicolon1);
+            lookalike = (char)0x203d;
+            char original = (char)0xff1f;
+            name = name.Replace(lookalike, original);
+            lookalike = (char)0x2502;
+            original = (char)0xff5c;
+            name = name.Replace(lookalike, original);
             
             return name;
         }
