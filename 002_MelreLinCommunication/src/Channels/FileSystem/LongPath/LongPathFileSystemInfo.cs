@@ -33,7 +33,7 @@ namespace MelreLin.Communication.Channels.FileSystem.LongPath
 		public long Length
 		{
 			// Directories report zero length without touching the disk.
-			get { return isDirectory ? 0 : (long)LongPathHelper.GetFileLength(path); }
+			get { return isDirectory ? 0 : LongPathHelper.GetFileLength(path); }
 		}
 
 		public bool Exists
@@ -53,8 +53,7 @@ namespace MelreLin.Communication.Channels.FileSystem.LongPath
 			get
 			{
 				// Assumes the helper flags share bit values with System.IO.FileAttributes.
-				int attributes = (int) LongPathHelper.GetFileAttributes(path);
-				return (FileAttributes) attributes;
+				return (FileAttributes)LongPathHelper.GetFileAttributes(path);
 			}
 		}
 
